@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         Busy(true, "Listando objetos…");
         try
         {
-            var page = await _s3.ListAsync(bucket, prefix, token: ct);
+            var page = await _s3.ListAsync(bucket, prefix, ct: ct);
             // A newer navigation may have started while this listing was in flight; its results
             // would mix into a list that now belongs to another folder, so they are dropped.
             if (ct.IsCancellationRequested) return;

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace S3Explorer;
+
+public partial class App : Application
+{
+}

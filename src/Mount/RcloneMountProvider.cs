@@ -13,7 +13,7 @@ public sealed class RcloneMountProvider : IMountProvider
     public string Name => "rclone";
 
     public MountStatus CheckPrerequisites() => FindRclone() is { } path
-        ? new MountStatus(true, "rclone: " + path)
+        ? new MountStatus(true, "Listo: " + path)
         : new MountStatus(false, "No se encuentra rclone. Copia rclone.exe junto al programa o añádelo al PATH, e instala WinFsp.");
 
     /// <summary>Junto al programa o en el PATH.</summary>

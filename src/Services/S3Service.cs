@@ -323,7 +323,7 @@ public sealed class S3Service : IDisposable
             Key = key,
             Verb = HttpVerb.GET,
             Expires = DateTime.UtcNow.Add(validity),
-            // el SDK firma https salvo que se le diga otra cosa: un endpoint http da un enlace http
+            // sin esto el SDK da https aunque el endpoint sea http
             Protocol = Profile.ServiceUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? Protocol.HTTP : Protocol.HTTPS,
         });
 

@@ -71,8 +71,8 @@ public sealed class MotoServer : IDisposable
     {
         var bucket = "t" + Guid.NewGuid().ToString("N")[..20];
         await _admin.PutBucketAsync(bucket);
-        foreach (var key in keys)
-            await _admin.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = "hola" });
+        await Task.WhenAll(keys.Select(key =>
+            _admin.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = "hola" })));
         return bucket;
     }
 

@@ -33,6 +33,20 @@ public sealed class ObjectJobsTests(MotoServer moto) : IDisposable
     }
 
     [Fact]
+    public async Task Load_more_continues_where_the_first_page_ended()
+    {
+        var keys = Enumerable.Range(0, 1001).Select(i => $"k{i:D4}").ToArray();
+        var bucket = await moto.NewBucketAsync(keys);
+
+        var first = await _s3.ListAsync(bucket, "");
+        Assert.True(first.HasMore);
+        var second = await _s3.ListAsync(bucket, "", first.NextToken);
+
+        Assert.False(second.HasMore);
+        Assert.Equal(keys, first.Items.Concat(second.Items).Select(i => i.Key));
+    }
+
+    [Fact]
     public async Task Upload_then_download_of_the_whole_folder_brings_the_content_back()
     {
         var bucket = await moto.NewBucketAsync();

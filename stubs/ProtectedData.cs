@@ -25,7 +25,6 @@ public static class ProtectedData
 
     public static byte[] Unprotect(byte[] encryptedData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
-        if (encryptedData.Length < NonceSize + TagSize) throw new CryptographicException("Datos cifrados incompletos.");
         var plain = new byte[encryptedData.Length - NonceSize - TagSize];
         using var aes = new AesGcm(Key(optionalEntropy, scope), TagSize);
         aes.Decrypt(encryptedData.AsSpan(0, NonceSize), encryptedData.AsSpan(NonceSize + TagSize),

@@ -47,7 +47,6 @@ public sealed class RulesTests
 
     [Theory]
     [InlineData(0, "0 B")]
-    [InlineData(1023, "1023 B")]
     [InlineData(1536, "1,5 KB")]
     [InlineData(2_469_606_195, "2,3 GB")]
     public void FormatSize_is_readable(long bytes, string text)

@@ -93,6 +93,11 @@ public partial class MainWindow : Window
     {
         if (_s3 == null) return;
 
+        // A folder listing still in flight must not fill the list or hide the veil.
+        _navCts.Cancel();
+        _navCts.Dispose();
+        _navCts = new CancellationTokenSource();
+
         // Resets to the bucket list: with no bucket, the crumbs show only the placeholder, and the
         // history starts over because old entries may belong to another account.
         _bucket = "";
@@ -232,13 +237,19 @@ public partial class MainWindow : Window
     {
         if (_s3 == null || _nextToken == null) return;
 
+        var ct = _navCts.Token;
         Busy(true, "Cargando más…");
         try
         {
             // Uses the current navigation's token, so a page request started before a move to
             // another folder is cancelled along with that navigation.
-            var page = await _s3.ListAsync(_bucket, _prefix, _nextToken, _navCts.Token);
+            var page = await _s3.ListAsync(_bucket, _prefix, _nextToken, ct);
+            if (ct.IsCancellationRequested) return;
             Fill(page);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // navegación reemplazada por otra
         }
         catch (Exception ex)
         {
@@ -246,7 +257,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            Busy(false);
+            if (!ct.IsCancellationRequested) Busy(false);
         }
     }
 

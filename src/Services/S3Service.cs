@@ -396,7 +396,7 @@ public sealed class S3Service : IDisposable
                     _ => $"{s3.ErrorCode}: {s3.Message}",
                 };
 
-            case OperationCanceledException:
+            case OperationCanceledException when ex.InnerException is not TimeoutException:
                 return "Operación cancelada.";
             case HttpRequestException:
                 return "No hay conexión con el endpoint. Revisa la red o la URL del servicio.";

@@ -60,7 +60,10 @@ public sealed class RulesTests
         Assert.StartsWith("Acceso denegado.", S3Service.Explain(S3("AccessDenied")));
         Assert.Equal("La Secret Access Key no es correcta.", S3Service.Explain(S3("SignatureDoesNotMatch")));
         Assert.Equal("Raro: mensaje del servidor", S3Service.Explain(S3("Raro")));
-        Assert.Equal("Operación cancelada.", S3Service.Explain(new OperationCanceledException()));
+        Assert.Equal("Operación cancelada.", S3Service.Explain(new TaskCanceledException()));
+        // Así da HttpClient un timeout.
+        Assert.Equal("La operación tardó demasiado y se ha cancelado.",
+            S3Service.Explain(new TaskCanceledException("timeout", new TimeoutException())));
         Assert.StartsWith("No hay conexión", S3Service.Explain(new HttpRequestException()));
         Assert.StartsWith("El servidor cortó", S3Service.Explain(new HttpIOException(HttpRequestError.ResponseEnded)));
         Assert.Equal("otro", S3Service.Explain(new InvalidOperationException("otro")));
